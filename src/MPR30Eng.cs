@@ -47,6 +47,11 @@ namespace Norberio.Devices.MPR30Eng
         private byte _ad;
         public AntennaSuggestionData _antennaSuggestionData;
 
+        public MPR30Eng(byte ad)
+        {
+            _ad = ad;
+        }
+
         public new void RxMsg(System.Object sender, MsgEventArgs e)
         {
             WBMsg msg = e.Message as WBMsg;
