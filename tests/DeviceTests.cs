@@ -105,6 +105,27 @@ namespace MPR30EngTests
         }
 
         [Fact]
+        public void ReadChMemEndsWhenTheLastReplyIsAHeader()
+        {
+            int allRead = 0;
+            _dev.AllChMemRead += () => allRead++;
+            _dev.ReadChMem();
+            for (byte gr = 0; gr < MPR30Eng.GR_COUNT; gr++)
+            {
+                for (byte ch = 0; ch < MPR30Eng.CH_COUNT; ch++)
+                {
+                    Reply(CMD.CHMEM_CH, gr, ch, 0, 1, 0, 0);
+                }
+            }
+            for (byte gr = 0; gr < MPR30Eng.GR_COUNT; gr++)
+            {
+                Assert.Equal(0, allRead);
+                Reply(CMD.CHMEM_GR, gr, 1, 2, 3, 4, 5, 6, 7, 8, 9);
+            }
+            Assert.Equal(1, allRead);
+        }
+
+        [Fact]
         public void RepliesCommonToAllDevicesRaiseDataChanged()
         {
             CMD[] common = { CMD.GR_SELECTED, CMD.CH_SELECTED, CMD.SCAN, CMD.RF_PLL, CMD.RF_PLL_LOCKED, CMD.RF_RSSI,
