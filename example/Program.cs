@@ -12,7 +12,8 @@ var receiver = new ReceiverStandIn(ad);
 dev.TxMsg += receiver.RxMsg;
 receiver.TxMsg += dev.RxMsg;
 dev.Error += (cmd, code, respCode) => Console.WriteLine($"Error: {cmd} 0x{code:X2} {respCode}");
-dev.Activity += (done, total, text) => { if (done == total) Console.WriteLine(text); };
+// The end of a transfer is reported as 1 of 1.
+dev.Activity += (done, total, text) => { if (total == 1) Console.WriteLine(text); };
 
 receiver.Versions = new byte[] { 3, 2, 1, 0, 0, 1, 2, 0, 7, 0, 1, 0, 2, 0, 1, 0 };
 dev.Send(WBMsg.Create(WBMsg.CMD.INFO_SW_VER, ad, new byte[0]));
@@ -43,3 +44,10 @@ receiver.Channels[0][0] = new byte[] { 1, 0xC0, 0xAF, 0x1C };
 dev.ReadChMem();
 receiver.Process();
 Console.WriteLine($"Group 0, channel 0: output {dev.ChMem.Groups[0].Channels[0].Output}, {dev.ChMem.Groups[0].Channels[0].Freq} Hz");
+
+dev.ChMem.Groups[0].Channels[1] = new ChMem.Channel(2, 480000000);
+dev.WriteChMem();
+receiver.Process();
+dev.ReadChMem();
+receiver.Process();
+Console.WriteLine($"Group 0, channel 1 written and read again: output {dev.ChMem.Groups[0].Channels[1].Output}, {dev.ChMem.Groups[0].Channels[1].Freq} Hz");

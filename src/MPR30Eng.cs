@@ -477,6 +477,28 @@ namespace Norberio.Devices.MPR30Eng
             OnActivity(0, WDevice._grCount * CH_COUNT, "Reading channels memory...");
         }
 
+        public void WriteChMem()
+        {
+            // Counters are reset before sending so the completion check in RxMsg compares only
+            // this write's commands and echoes.
+            _nSentCmdCount = 0;
+            _nRecRespCount = 0;
+            for (int gr = 0; gr < WDevice._grCount; ++gr)
+            {
+                SendCmd_WriteGrHeader(_ad, gr, _chMem.Groups[gr].Header);
+                _nSentCmdCount++;
+                for (int ch = 0; ch < CH_COUNT; ch++)
+                {
+                    SendCmd_WriteCh(_ad, gr, ch, _chMem.Groups[gr].Channels[ch]);
+                    _nSentCmdCount++;
+                }
+            }
+            // The writing flag is set only after all requests are queued, so echoes handled
+            // before this point are not counted.
+            this._chMemWriting = true;
+            OnActivity(0, _nSentCmdCount, "Writing channels memory...");
+        }
+
         public System.Version ProdVersion
         {
             get { return _verProd; }

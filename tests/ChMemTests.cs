@@ -57,5 +57,26 @@ namespace MPR30EngTests
             _dev.RxMsg(this, new MsgEventArgs(WBMsg.Create(CMD.CHMEM_CH, Ad, new byte[] { 0, 60, 1, 1, 0, 0 })));
             Assert.Equal(before, channelsRead);
         }
+
+        [Fact]
+        public void WriteChMemWritesTheChangedImageBack()
+        {
+            _dev.ReadChMem();
+            _receiver.Process();
+            _dev.ChMem.Groups[5].Channels[7] = new ChMem.Channel(3, 480000000);
+            _activity.Clear();
+
+            _dev.WriteChMem();
+            _receiver.Process();
+
+            Assert.Equal(new byte[] { 3, 0x00, 0x4C, 0x1D }, _receiver.Channels[5][7]);
+            // Started, one report an echo, then done once every echo is in.
+            Assert.Equal(2 + 40 * 61, _activity.Count);
+            Assert.Equal("Channels memory written.", _activity[_activity.Count - 1]);
+
+            _dev.ReadChMem();
+            _receiver.Process();
+            Assert.Equal(new ChMem.Channel(3, 480000000), _dev.ChMem.Groups[5].Channels[7]);
+        }
     }
 }

@@ -45,6 +45,26 @@ namespace Norberio.DevComm
             Send(WBMsg.Create(WBMsg.CMD.CHMEM_CH, ad, new byte[] { (byte)gr, (byte)ch }));
         }
 
+        public void SendCmd_WriteGrHeader(byte ad, int gr, byte[] header)
+        {
+            byte[] payload = new byte[1 + header.Length];
+
+            payload[0] = (byte)gr;
+            header.CopyTo(payload, 1);
+
+            Send(WBMsg.Create(WBMsg.CMD.CHMEM_GR, ad, payload));
+        }
+
+        public void SendCmd_WriteCh(byte ad, int gr, int ch, ChMem.Channel channel)
+        {
+            // The frequency goes as a count of 250 steps in three bytes, lowest first, the layout
+            // that ChMem.GetFreqFromMsgPayload reads.
+            int steps = channel.Freq / 250;
+            byte[] payload = { (byte)gr, (byte)ch, channel.Output, (byte)steps, (byte)(steps >> 8), (byte)(steps >> 16) };
+
+            Send(WBMsg.Create(WBMsg.CMD.CHMEM_CH, ad, payload));
+        }
+
         protected void CheckForActivityCompleted()
         {
             if (_nRecRespCount != _nSentCmdCount)
