@@ -304,7 +304,7 @@ namespace Norberio.Devices.MPR30Eng
             // 32.767 overflow the 16-bit field.
             short dcTicks = (short)Math.Round(value * 1000.0f, 0);
 
-            payload[0] = (byte)(0x22);
+            payload[0] = 0x22;
             byte[] buffer = BitConverter.GetBytes(dcTicks);
             payload[1] = buffer[0];
             payload[2] = buffer[1];
@@ -316,7 +316,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[11];
 
-            payload[0] = (byte)(0x03);
+            payload[0] = 0x03;
             // Layout must match the PLL reply parsed in RxMsg: two-byte minimum and maximum,
             // four-byte crystal, two-byte R divider, all little-endian.
             byte[] pllBytes = BitConverter.GetBytes(pllSetup.MinFreq);
@@ -341,7 +341,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[1];
 
-            payload[0] = (byte)(0x03);
+            payload[0] = 0x03;
 
             Send(WBMsg.Create(WBMsg.CMD.MANUFACTURING, _ad, payload));
         }
@@ -350,7 +350,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[1];
 
-            payload[0] = (byte)0x14;
+            payload[0] = 0x14;
 
             // This command goes to address 0 rather than the device address.
             Send(WBMsg.Create(WBMsg.CMD.MANUFACTURING, 0, payload));
@@ -360,7 +360,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[17];
 
-            payload[0] = (byte)(0x01);
+            payload[0] = 0x01;
             // The serial field is a fixed sixteen bytes: longer input is cut to sixteen characters
             // and shorter input is padded with spaces, so "AB12" becomes "AB12" followed by twelve
             // spaces.
@@ -389,7 +389,7 @@ namespace Norberio.Devices.MPR30Eng
                 throw (new Exception("Invalid nr enable bit mask array lenght."));
             }
 
-            payload[0] = (byte)(0x0B);
+            payload[0] = 0x0B;
             for (i = 0; i < NR_EN_BIT_MASK_BYTE_SIZE; i++)
             {
                 payload[1 + i] = mask[i];
@@ -401,7 +401,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[1];
 
-            payload[0] = (byte)(0x23);
+            payload[0] = 0x23;
 
             Send(WBMsg.Create(WBMsg.CMD.MANUFACTURING, _ad, payload));
         }
@@ -410,7 +410,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[14];
 
-            payload[0] = (byte)(0x23);
+            payload[0] = 0x23;
 
             // Frequencies are cast to 16 bits, so values above 65535 or below zero wrap.
             byte[] tempBytes = BitConverter.GetBytes((ushort)freq1MHz);
@@ -439,7 +439,7 @@ namespace Norberio.Devices.MPR30Eng
         {
             byte[] payload = new byte[1];
 
-            payload[0] = (byte)(0x24);
+            payload[0] = 0x24;
 
             Send(WBMsg.Create(WBMsg.CMD.MANUFACTURING, _ad, payload));
         }
